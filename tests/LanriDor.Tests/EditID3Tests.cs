@@ -35,7 +35,7 @@ public class EditID3Tests : IDisposable
     public void Dispose()
     {
         watchdog.Stop();
-        main.Close();
+        foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Close();
         Directory.Delete(dir, true);
     }
 
