@@ -405,12 +405,14 @@ namespace LanriDor
 
         private void bSave_Click(object sender, EventArgs e)
         {
-            saveID3Tag();
-            this.Close();
+            if (saveID3Tag())
+            {
+                this.Close();
+            }
         }
   
 
-        private void saveID3Tag()
+        private bool saveID3Tag()
         {
             string[] incomingArtist = new string[1];
             incomingArtist[0] = tbArtist.Text;
@@ -422,7 +424,7 @@ namespace LanriDor
                     tagFile.Tag.Album = tbAlbum.Text;
                     tagFile.Tag.Performers = incomingArtist;
                     // Convert.ToUInt16 throws on blank, non-numeric or out-of-range text. The
-                    // empty catch then skips Save, so nothing is written to disk.
+                    // catch then skips Save, so nothing is written to disk.
                     tagFile.Tag.Year = Convert.ToUInt16(tbYear.Text);
                     tagFile.Tag.Track = Convert.ToUInt16(tbTrackNo.Text);
                     // Pictures are only touched after a change or delete. Otherwise the file keeps
@@ -444,10 +446,15 @@ namespace LanriDor
                     tagFile.Save();
 
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // The dialog stays open with the edits and any pending image change.
+                    MessageBox.Show(ex.Message, frm.locRM.GetString("saveerror"), MessageBoxButtons.OK);
+                    return false;
+                }
             }
-            // Reset even when the save fails, so a failed save drops the pending image change.
             updateImage = false;
+            return true;
         }
 
 

@@ -107,6 +107,18 @@ public class EditID3Tests : IDisposable
         };
     }
 
+    // Closes a message box as OK would and hands on its caption.
+    static Func<Form, bool> messageBox(Action<string> caption)
+    {
+        return f =>
+        {
+            if (f.GetType().Name != "MessageBoxForm") return false;
+            caption(f.Text);
+            f.Close();
+            return true;
+        };
+    }
+
     // Presses the left button on the panel at (10, 10) and moves it to (30, 25).
     static void drag(frmEditID3 editor)
     {
@@ -184,13 +196,23 @@ public class EditID3Tests : IDisposable
     }
 
     [Fact]
-    public void SaveWithNonNumericYearWritesNothing()
+    public void SaveWithNonNumericYearReportsAndKeepsEditsOpen()
     {
+        setTags(t => t.Pictures = new[] { picture(4) });
         byte[] before = File.ReadAllBytes(song);
         frmEditID3 editor = open();
+        menuItem(editor, "deleteToolStripMenuItem").PerformClick();
         fill(editor, "Evening", "Cal", "Dusk", "3", "soon");
+        string caption = null;
+        whenShown(messageBox(c => caption = c));
         find<Button>(editor, "bSave").PerformClick();
+        Assert.Equal(main.locRM.GetString("saveerror"), caption);
         Assert.Equal(before, File.ReadAllBytes(song));
+        Assert.False(editor.IsDisposed);
+        fill(editor, "Evening", "Cal", "Dusk", "3", "2004");
+        find<Button>(editor, "bSave").PerformClick();
+        Assert.Equal("Evening", readTags().Title);
+        Assert.Empty(readTags().Pictures);
     }
 
     [Fact]
@@ -252,13 +274,7 @@ public class EditID3Tests : IDisposable
     {
         File.WriteAllText(song, "not audio");
         string caption = null;
-        whenShown(f =>
-        {
-            if (f.GetType().Name != "MessageBoxForm") return false;
-            caption = f.Text;
-            f.Close();
-            return true;
-        });
+        whenShown(messageBox(c => caption = c));
         frmEditID3 editor = new frmEditID3(main, song);
         Assert.Equal(main.locRM.GetString("invalidid3"), caption);
         editor.Show();
