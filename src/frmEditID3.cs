@@ -336,7 +336,15 @@ namespace LanriDor
             {
                 // Rebuilt on every paint so the shape follows the current size. The radius is
                 // Height / 11 in integer math, so a height of 300 gives 27.
-                this.Region = new Region(cButtonLib.myPath.RoundedRectangle(this.ClientRectangle, this.Height / 11, 1));
+                Region oldRegion = this.Region;
+                using (GraphicsPath path = cButtonLib.myPath.RoundedRectangle(this.ClientRectangle, this.Height / 11, 1))
+                {
+                    this.Region = new Region(path);
+                }
+                if (oldRegion != null)
+                {
+                    oldRegion.Dispose();
+                }
             }
         }
 
