@@ -211,8 +211,9 @@ public class EditID3Tests : IDisposable
         Assert.False(editor.IsDisposed);
         fill(editor, "Evening", "Cal", "Dusk", "3", "2004");
         find<Button>(editor, "bSave").PerformClick();
-        Assert.Equal("Evening", readTags().Title);
-        Assert.Empty(readTags().Pictures);
+        TagLib.Tag saved = readTags();
+        Assert.Equal("Evening", saved.Title);
+        Assert.Empty(saved.Pictures);
     }
 
     [Fact]
