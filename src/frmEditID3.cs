@@ -208,7 +208,7 @@ namespace LanriDor
             deleteToolStripMenuItem.Name = "deleteToolStripMenuItem";
             deleteToolStripMenuItem.Size = new Size(142, 22);
             deleteToolStripMenuItem.Text = "Delete image";
-            deleteToolStripMenuItem.Click += new EventHandler(deleteToolStripMenuItem1_Click);
+            deleteToolStripMenuItem.Click += new EventHandler(deleteToolStripMenuItem_Click);
             // 
             // changeToolStripMenuItem
             // 
@@ -216,7 +216,7 @@ namespace LanriDor
             changeToolStripMenuItem.Name = "changeToolStripMenuItem";
             changeToolStripMenuItem.Size = new Size(142, 22);
             changeToolStripMenuItem.Text = "Change image";
-            changeToolStripMenuItem.Click += new EventHandler(changePictureToolStripMenuItem_Click);
+            changeToolStripMenuItem.Click += new EventHandler(changeToolStripMenuItem_Click);
             // 
             // tbYear
             // 
@@ -518,12 +518,12 @@ namespace LanriDor
             imageText();
         }
 
-        private void changePictureToolStripMenuItem_Click(object sender, EventArgs e)
+        private void changeToolStripMenuItem_Click(object sender, EventArgs e)
         {
             changeImage();
         }
 
-        private void deleteToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void deleteToolStripMenuItem_Click(object sender, EventArgs e)
         {
             bImage.BackgroundImage = null;
             savedImg = null;
