@@ -508,11 +508,11 @@ namespace LanriDor
             {
                 Image newImage = Image.FromFile(ofd1.FileName);
                 // Scaled to 120x120 whatever the source aspect ratio.
-                Bitmap tempImage1 = new Bitmap(newImage, 120, 120);
+                Bitmap scaledImage = new Bitmap(newImage, 120, 120);
                 newImage.Dispose();
-                bImage.BackgroundImage = tempImage1;
+                bImage.BackgroundImage = scaledImage;
                 // A separate copy is kept for saving, apart from the bitmap the button displays.
-                savedImg = tempImage1.Clone() as Bitmap;
+                savedImg = scaledImage.Clone() as Bitmap;
                 updateImage = true;
             }
             imageText();
